@@ -1,0 +1,42 @@
+using System;
+using System.IO;
+using System.Reflection;
+using BepInEx;
+using Instinct;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// One test's world: a fresh host world and the plug-in loaded into it as the loader would, with a
+/// config folder of its own; disposing unloads the plug-in. The host's world is static, so every
+/// test is in one collection and they run one at a time.
+/// </summary>
+[Collection("host")]
+public abstract class World : IDisposable
+{
+    protected readonly GameObject Loader;
+    protected readonly Plugin Plugin;
+
+    protected World(bool batchMode = false)
+    {
+        Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "instinct-tests", Guid.NewGuid().ToString("N"));
+        Application.isBatchMode = batchMode;
+        Host.Reset();
+        Loader = new GameObject("BepInEx_Manager");
+        Plugin = Loader.AddComponent<Plugin>();
+    }
+
+    public virtual void Dispose()
+    {
+        UnityEngine.Object.Destroy(Loader);
+        // The binding is static and outlives the plug-in; the next test starts without it.
+        typeof(Plugin).GetField("serverEnabled", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        Application.isBatchMode = false;
+        Host.Reset();
+    }
+
+    protected static Vector3 At(float x, float z) => new Vector3(x, 0f, z);
+}
+
+[CollectionDefinition("host", DisableParallelization = true)]
+public class HostCollection { }

@@ -223,7 +223,10 @@ public class MonsterAI : BaseAI
         bool ready = Time.time - weapon.m_lastAttackTime > weapon.m_shared.m_aiAttackInterval
             && m_character.GetTimeSinceLastAttack() >= m_minAttackInterval;
         LookAt(m_targetCreature.GetTopPoint());
-        if (ready && !m_character.InAttack())
+        Vector3 fwd = m_character.transform.forward, to = tp - m_character.transform.position;
+        fwd.y = 0f;
+        to.y = 0f;
+        if (ready && !m_character.InAttack() && Vector3.Angle(fwd, to) < 30f)
         {
             StopMoving();
             DoAttack(m_targetCreature, false);

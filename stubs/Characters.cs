@@ -39,6 +39,7 @@ public class Character : MonoBehaviour
         GameObject eye = new GameObject("Eye");
         eye.transform.parent = transform;
         eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+        eye.transform.localRotation = Quaternion.identity;
         m_eye = eye.transform;
         m_hp = m_health;
         characters.Add(this);
@@ -118,6 +119,7 @@ public class Humanoid : Character
         m_visual = new GameObject("Visual");
         m_visual.transform.parent = transform;
         m_visual.transform.localPosition = Vector3.zero;
+        m_visual.transform.localRotation = Quaternion.identity;
     }
 
     public Inventory GetInventory() => m_inventory;

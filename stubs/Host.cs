@@ -37,13 +37,18 @@ public static class Host
         return p;
     }
 
-    /// <summary>A humanoid monster of the prefab, carrying the weapons, the first in hand.</summary>
+    /// <summary>A humanoid monster of the prefab facing the world's centre, carrying the weapons, the first in hand.</summary>
     public static MonsterAI AddMonster(string prefab, Vector3 position, params ItemDrop.ItemData[] weapons)
     {
         GameObject go = new GameObject(prefab + "(Clone)");
         go.transform.position = position;
+        if (Utils.DistanceXZ(position, Vector3.zero) > 0.01f) go.transform.rotation = Quaternion.LookRotation(new Vector3(-position.x, 0f, -position.z));
         go.layer = LayerMask.NameToLayer("character");
         Humanoid h = go.AddComponent<Humanoid>();
+        GameObject hand = new GameObject("RightHand");
+        hand.transform.parent = h.GetVisual().transform;
+        hand.transform.localPosition = new Vector3(0.3f, 1.2f, 0.5f);
+        hand.transform.localRotation = Quaternion.identity;
         foreach (ItemDrop.ItemData w in weapons) h.GetInventory().AddItem(w);
         if (weapons.Length > 0) h.EquipItem(weapons[0]);
         return go.AddComponent<MonsterAI>();
@@ -55,7 +60,7 @@ public static class Host
         w.m_shared.m_name = name;
         w.m_shared.m_aiAttackRange = range;
         w.m_shared.m_aiAttackInterval = 2f;
-        w.m_shared.m_attack = new Attack { m_attackRange = range - 0.5f, m_windup = windup, m_duration = windup + 0.5f, m_damage = damage };
+        w.m_shared.m_attack = new Attack { m_attackOriginJoint = "RightHand", m_attackRange = range - 0.5f, m_windup = windup, m_duration = windup + 0.5f, m_damage = damage };
         return w;
     }
 

@@ -50,29 +50,38 @@ public class FightTests : World
         List<MonsterAI> monsters = Ring(4, 14f);
         int most = 0;
         Dictionary<MonsterAI, bool> was = monsters.ToDictionary(m => m, m => false);
+        Dictionary<MonsterAI, float> off = monsters.ToDictionary(m => m, m => 0f);
+        Dictionary<MonsterAI, int> waits = monsters.ToDictionary(m => m, m => 0);
         Dictionary<MonsterAI, float> first = FirstAttacks(monsters, 20f, () =>
         {
             most = Mathf.Max(most, Tokens());
             foreach (MonsterAI m in monsters)
             {
+                Director.Member me = MemberOf(m);
                 bool now = m.GetComponent<Humanoid>().InAttack();
                 // Only a token holder starts a swing.
-                if (now && !was[m]) Assert.True(MemberOf(m).Token);
+                if (now && !was[m]) Assert.True(me != null && me.Token);
                 was[m] = now;
+                Vector3 p = m.transform.position;
+                foreach (MonsterAI o in monsters)
+                    if (o != m) Assert.True(Utils.DistanceXZ(p, o.transform.position) > 0.9f);
+                // Waiting for a first turn, before any swing of its own moved it.
+                if (me == null || me.Token || !me.HasSlot || me.AttackedAt > 0f || !new[] { "wait", "circle", "audience" }.Contains(Brain.States[m].Mode)) continue;
+                off[m] += Mathf.Abs(Mathf.DeltaAngle(Brain.AngleAround(player.transform.position, p), me.Slot));
+                waits[m]++;
             }
         });
 
         Assert.Equal(2, most);
         Assert.Equal(4, first.Count);
+        // The waiting ones stay by their own slots; the slots are spread round the player.
+        Assert.True(waits.Values.Count(n => n > 20) >= 2);
         foreach (MonsterAI m in monsters)
-        {
-            Director.Member me = MemberOf(m);
-            Assert.True(me.HasSlot);
-            Vector3 p = m.transform.position;
-            Assert.True(Mathf.Abs(Mathf.DeltaAngle(Brain.AngleAround(player.transform.position, p), me.Slot)) < 45f);
-            foreach (MonsterAI o in monsters)
-                if (o != m) Assert.True(Utils.DistanceXZ(p, o.transform.position) > 1f);
-        }
+            if (waits[m] > 0) Assert.True(off[m] / waits[m] < 15f);
+        List<float> slots = monsters.Select(m => MemberOf(m).Slot).ToList();
+        for (int i = 0; i < 4; i++)
+            for (int j = i + 1; j < 4; j++)
+                Assert.True(Mathf.Abs(Mathf.DeltaAngle(slots[i], slots[j])) > 60f);
     }
 
     [Fact]

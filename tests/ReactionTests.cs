@@ -27,9 +27,10 @@ public class ReactionTests : World
         me.Damage(16f, player);
         Assert.Equal(2, Brain.States[ai].AfterKind);
         float from = Utils.DistanceXZ(me.transform.position, player.transform.position);
-        Host.Run(1f);
-        // Mostly sideways and a little back.
+        Host.Run(0.5f);
         Assert.Equal("step_out", Mode(ai));
+        Host.Run(0.5f);
+        // Mostly sideways and a little back.
         Assert.True(Mathf.Abs(me.transform.position.x) > 0.5f);
         Assert.True(Utils.DistanceXZ(me.transform.position, player.transform.position) > from);
     }

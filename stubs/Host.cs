@@ -13,9 +13,11 @@ public static class Host
     private static readonly Dictionary<Type, MethodInfo> updates = new Dictionary<Type, MethodInfo>();
 
     /// <summary>Clears the world and makes a new one with flat ground at the given height. Time
-    /// goes on, as it does in one running game.</summary>
+    /// goes on, as it does in one running game, to the next whole hundred seconds, so each world
+    /// starts at the same phase of every timer.</summary>
     public static void Reset(float groundHeight = 0f, int seed = 1)
     {
+        Time.time = (float)Math.Ceiling((Time.time + 1f) / 100f) * 100f;
         foreach (GameObject g in GameObject.All.ToArray())
             if (g.transform.parent == null) UnityEngine.Object.Destroy(g);
         UnityEngine.AI.NavMesh.Clear();

@@ -26,13 +26,13 @@ public class ReactionTests : World
         Assert.NotEqual(2, Brain.States[ai].AfterKind);
         me.Damage(16f, player);
         Assert.Equal(2, Brain.States[ai].AfterKind);
-        float from = Utils.DistanceXZ(me.transform.position, player.transform.position);
-        Host.Run(0.5f);
-        Assert.Equal("step_out", Mode(ai));
         Host.Run(0.5f);
         // Mostly sideways and a little back.
-        Assert.True(Mathf.Abs(me.transform.position.x) > 0.5f);
-        Assert.True(Utils.DistanceXZ(me.transform.position, player.transform.position) > from);
+        Assert.Equal("step_out", Mode(ai));
+        Vector3 v = me.GetVelocity(), line = (me.transform.position - player.transform.position).normalized;
+        float back = Vector3.Dot(v, line);
+        Assert.True(back > 0f);
+        Assert.True((v - line * back).magnitude > 2f * back);
     }
 
     [Fact]

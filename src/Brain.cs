@@ -924,7 +924,9 @@ namespace Instinct
                 // Example: range 20, rMin 0 gives 12, or 17 for far.
                 float ring = Mathf.Clamp(range * (s.Style == "far" ? 0.85f : 0.6f), rMin + 2f, range - 1f);
                 bool role = RangedRole(ai, t);
-                if ((m.Token || role || Plugin.FreeArchers.Value) && ready && dist < range && dist > rMin)
+                // Only within the 80% of range that RangedAllowed lets loose from; standing to
+                // shoot from further out never fires.
+                if ((m.Token || role || Plugin.FreeArchers.Value) && ready && dist <= range * 0.8f && dist > rMin)
                 {
                     Face(me, s, t, dt, Vector3.zero);
                     s.Mode = role && !m.Token ? "suppress" : "shoot";

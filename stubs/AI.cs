@@ -239,7 +239,8 @@ public class MonsterAI : BaseAI
     private ItemDrop.ItemData SelectBestAttack(Humanoid humanoid, float dt)
     {
         m_updateWeaponTimer -= dt;
-        if (m_updateWeaponTimer <= 0f || humanoid.GetCurrentWeapon() == null)
+        // No weapon changes in the middle of an attack.
+        if (!humanoid.InAttack() && (m_updateWeaponTimer <= 0f || humanoid.GetCurrentWeapon() == null))
         {
             m_updateWeaponTimer = 1f;
             humanoid.EquipBestWeapon(m_targetCreature);

@@ -66,14 +66,14 @@ public static class Host
         return w;
     }
 
-    public static ItemDrop.ItemData Bow(string name, float range = 20f)
+    public static ItemDrop.ItemData Bow(string name, float range = 20f, float damage = 1f)
     {
         ItemDrop.ItemData w = new ItemDrop.ItemData();
         w.m_shared.m_name = name;
         w.m_shared.m_aiAttackRange = range;
         w.m_shared.m_aiAttackRangeMin = 3f;
         w.m_shared.m_aiAttackInterval = 2f;
-        w.m_shared.m_attack = new Attack { m_attackType = Attack.AttackType.Projectile, m_attackRange = range, m_windup = 0.4f, m_duration = 0.8f };
+        w.m_shared.m_attack = new Attack { m_attackType = Attack.AttackType.Projectile, m_attackRange = range, m_windup = 0.4f, m_duration = 0.8f, m_damage = damage };
         return w;
     }
 

@@ -1,0 +1,154 @@
+using System.Collections.Generic;
+using System.Linq;
+using Instinct;
+using UnityEngine;
+using Xunit;
+
+/// <summary>Job 7: ranged fighters, harass, the suppressor, and flushing out a hidden target.</summary>
+public class RangedTests : World
+{
+    private readonly Player player;
+
+    public RangedTests() { player = Host.AddPlayer(At(0, 0)); }
+
+    private static string Mode(MonsterAI ai) => Brain.States.TryGetValue(ai, out Brain.State s) ? s.Mode : "";
+
+    private Director.Member MemberOf(MonsterAI ai)
+        => Director.Fights.TryGetValue(player, out Director.Fight f) ? f.Members.FirstOrDefault(m => m.Ai == ai) : null;
+
+    private bool Clear(Character c) => !Physics.Linecast(c.m_eye.position, player.GetCenterPoint(), LayerMask.GetMask("Default", "static_solid"));
+
+    private static MonsterAI Fighter(Vector3 at, out ItemDrop.ItemData club, out ItemDrop.ItemData bow)
+    {
+        club = Host.Melee("Club", damage: 0.1f);
+        bow = Host.Bow("Bow");
+        return Host.AddMonster("Goblin", at, club, bow);
+    }
+
+    [Fact]
+    public void AnArcherKeepsItsRingAndShootsFromIt()
+    {
+        Plugin.Harass = new Plugin.Fixed<bool>(false);
+        ItemDrop.ItemData bow = Host.Bow("Bow");
+        MonsterAI ai = Host.AddMonster("Archer", At(0, 30), bow);
+        Humanoid me = ai.GetComponent<Humanoid>();
+        float ring = Mathf.Clamp(20f * 0.6f, 3f + 2f, 20f - 1f) + player.GetRadius();
+        int shots = 0;
+        bool was = false;
+        List<float> waiting = new List<float>();
+        Host.Run(20f, 0.05f, () =>
+        {
+            if (me.InAttack() && !was) shots++;
+            was = me.InAttack();
+            if (Time.time % 100f > 10f && Mode(ai) == "wait") waiting.Add(Utils.DistanceXZ(me.transform.position, player.transform.position));
+        });
+        Assert.True(shots >= 3);
+        Assert.True(player.GetHealth() < player.GetMaxHealth());
+        Assert.NotEmpty(waiting);
+        // It closed from 30 m to shoot, and keeps working in toward the ring between shots.
+        Assert.All(waiting, d => Assert.InRange(d, ring - 1f, ring + 2f));
+    }
+
+    [Fact]
+    public void BenchedMembersHarassFromTheirSlots()
+    {
+        List<MonsterAI> all = new List<MonsterAI>();
+        Dictionary<MonsterAI, ItemDrop.ItemData> bows = new Dictionary<MonsterAI, ItemDrop.ItemData>();
+        for (int i = 0; i < 4; i++)
+        {
+            float a = i * 90f * Mathf.Deg2Rad;
+            MonsterAI ai = Fighter(new Vector3(Mathf.Sin(a), 0f, Mathf.Cos(a)) * (12f + i), out _, out ItemDrop.ItemData bow);
+            all.Add(ai);
+            bows[ai] = bow;
+        }
+        Dictionary<MonsterAI, bool> was = all.ToDictionary(m => m, m => false);
+        int throws = 0, benched = 0;
+        List<float> standOff = new List<float>();
+        Host.Run(20f, 0.05f, () =>
+        {
+            foreach (MonsterAI ai in all)
+            {
+                Humanoid me = ai.GetComponent<Humanoid>();
+                Director.Member m = MemberOf(ai);
+                bool now = me.InAttack(), start = now && !was[ai];
+                was[ai] = now;
+                if (m == null || m.Engaged || !Mode(ai).StartsWith("harass")) continue;
+                benched++;
+                Assert.Same(bows[ai], me.GetCurrentWeapon());
+                if (Mode(ai) == "harass") standOff.Add(Utils.DistanceXZ(me.transform.position, player.transform.position));
+                if (!start) continue;
+                throws++;
+                Assert.True(Mathf.Abs(Mathf.DeltaAngle(Brain.AngleAround(player.transform.position, me.transform.position), m.Slot)) < 50f);
+                Assert.True(Clear(me));
+            }
+        });
+        Assert.True(Director.Fights[player].Members.Count(m => m.Engaged) == Plugin.Tokens.Value);
+        Assert.True(benched > 0);
+        Assert.True(throws > 0);
+        // The harass ring: melee reach and gap, at least 9 m, held to within 3 m.
+        float ring = Mathf.Max(2f + Plugin.RingGap.Value, Mathf.Min(9f, 20f * Plugin.HarassRing.Value)) + player.GetRadius();
+        Assert.InRange(standOff.Average(), ring - 3f, ring + 3f);
+    }
+
+    [Fact]
+    public void TheSuppressorShoutsOnceIn6Seconds()
+    {
+        List<MonsterAI> all = new List<MonsterAI>();
+        for (int i = 0; i < 3; i++)
+        {
+            MonsterAI ai = Fighter(At(12f * (i - 1), 12f), out _, out _);
+            ai.m_alertedEffects.m_effectPrefabs = new[] { "shout" + i };
+            all.Add(ai);
+        }
+        Dictionary<int, List<float>> shouts = Enumerable.Range(0, 3).ToDictionary(i => i, i => new List<float>());
+        MonsterAI firstSup = null;
+        Host.Run(20f, 0.05f, () =>
+        {
+            for (int i = 0; i < 3; i++)
+                for (GameObject fx = GameObject.Find("shout" + i); fx != null; fx = GameObject.Find("shout" + i))
+                {
+                    shouts[i].Add(Time.time);
+                    if (firstSup == null) firstSup = Director.Fights[player].Sup;
+                    Object.Destroy(fx);
+                }
+        });
+        Assert.NotNull(firstSup);
+        Assert.Equal(firstSup, all[shouts.First(s => s.Value.Count > 0).Key]);
+        foreach (List<float> times in shouts.Values)
+            for (int k = 1; k < times.Count; k++) Assert.True(times[k] - times[k - 1] >= 6f - 0.01f);
+    }
+
+    [Fact]
+    public void MeleeIsBackInHandWhenRangedIsNotAllowed()
+    {
+        Plugin.Harass = new Plugin.Fixed<bool>(false);
+        MonsterAI ai = Fighter(At(0, 15), out ItemDrop.ItemData club, out _);
+        Humanoid me = ai.GetComponent<Humanoid>();
+        int frames = 0;
+        Host.Run(3f, 0.05f, () => { if (me.GetCurrentWeapon() == club) frames++; });
+        // The game's own choice against a target 15 m off is the bow.
+        Assert.Equal(60, frames);
+    }
+
+    [Fact]
+    public void AHiddenTargetIsFlushedOut()
+    {
+        // A wall just in front of the player; the monster is stuck behind it, but can hear the player.
+        Host.AddBox("wall", new Vector3(0f, 1.5f, 1f), new Vector3(4f, 3f, 0.5f));
+        MonsterAI ai = Fighter(At(0, 8), out _, out _);
+        Humanoid me = ai.GetComponent<Humanoid>();
+        bool flushed = false;
+        Vector3 spot = Vector3.zero;
+        Host.Run(4f);
+        Assert.False(Clear(me));
+        Host.Run(11f, 0.05f, () =>
+        {
+            if (flushed || Mode(ai) != "flush") return;
+            flushed = true;
+            spot = Brain.States[ai].FlushSpot;
+        });
+        Assert.True(flushed);
+        Assert.False(Physics.Linecast(spot + Vector3.up * 1.5f, player.GetCenterPoint(), LayerMask.GetMask("Default", "static_solid")));
+        Assert.True(Clear(me));
+    }
+}

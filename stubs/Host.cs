@@ -125,7 +125,7 @@ public static class Host
     }
 
     /// <summary>A box that stands in the body's way at this point, above a step.</summary>
-    private static bool Walled(Vector3 p, float y, float height)
+    private static bool Walled(Vector3 p, float y, float height, float step = Step)
     {
         foreach (GameObject g in GameObject.All)
         {
@@ -133,7 +133,7 @@ public static class Host
             foreach (BoxCollider b in g.GetComponents<BoxCollider>())
             {
                 if (!b.enabled || b.isTrigger || !b.TopAt(p, out float top)) continue;
-                if (top > y + Step && b.bounds.min.y < y + height) return true;
+                if (top > y + step && b.bounds.min.y < y + height) return true;
             }
         }
         return false;
@@ -150,14 +150,25 @@ public static class Host
         if (!c.IsFlying()) mv.y = 0f;
         Vector3 vel = mv * (c.Run ? c.m_runSpeed : c.m_walkSpeed);
         Vector3 next = pos + vel * dt;
-        // Blocked moves slide along whichever axis stays free.
-        if (!c.IsFlying() && Walled(next, pos.y, c.m_height))
+        // Blocked moves slide along whichever axis stays free; a flyer may also just climb or sink.
+        if (c.IsFlying() && Walled(next, next.y, c.m_height, 0f))
+        {
+            Vector3 ny = new Vector3(pos.x, next.y, pos.z), nh = new Vector3(next.x, pos.y, next.z);
+            next = !Walled(ny, ny.y, c.m_height, 0f) ? ny : !Walled(nh, pos.y, c.m_height, 0f) ? nh : pos;
+        }
+        else if (!c.IsFlying() && Walled(next, pos.y, c.m_height))
         {
             Vector3 nx = new Vector3(next.x, pos.y, pos.z), nz = new Vector3(pos.x, pos.y, next.z);
             next = !Walled(nx, pos.y, c.m_height) ? nx : !Walled(nz, pos.y, c.m_height) ? nz : pos;
         }
         float fall = body.linearVelocity.y;
-        ZoneSystem.instance.GetSolidHeight(next, out float ground, (int)Step);
+        // The body's foot rests on whatever lies under half its radius round the centre.
+        float ground = float.MinValue, half = c.m_radius * 0.5f;
+        foreach (Vector3 foot in new[] { Vector3.zero, Vector3.right * half, Vector3.left * half, Vector3.forward * half, Vector3.back * half })
+        {
+            ZoneSystem.instance.GetSolidHeight(next + foot, out float under, (int)Step);
+            ground = Mathf.Max(ground, under);
+        }
         if (!c.IsFlying() || next.y < ground)
         {
             // Another body under this one holds it up.

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's navigation (UnityEngine.AI). The navmesh is the ground of the
 // scene: the flat terrain and the tops of the box sources handed to Build, less the sources marked
-// Not Walkable (area 1) and less any surface a box stands on. A straight path is complete unless the
+// Not Walkable (area 1), tops narrower than an agent and any surface a box stands on. A straight path is complete unless the
 // surface breaks by more than a step on the way; added links are kept and used. It is not the
 // engine's navmesh.
 using System.Collections.Generic;
@@ -82,6 +82,7 @@ namespace UnityEngine.AI
         /// <summary>Highest rise or drop between two samples that still walks.</summary>
         private const float Step = 0.6f;
         private const float Clearance = 1.6f;
+        private const float AgentWidth = 0.8f;
 
         internal static float GroundHeight;
         private static readonly List<NavMeshBuildSource> sources = new List<NavMeshBuildSource>();
@@ -114,7 +115,8 @@ namespace UnityEngine.AI
                 BoxCollider b = s.component as BoxCollider;
                 if (b == null || !b.TopAt(p, out float top)) continue;
                 over.Add(b);
-                tops.Add(new KeyValuePair<float, bool>(top, s.area != 1));
+                // A top narrower than an agent is no walking surface either.
+                tops.Add(new KeyValuePair<float, bool>(top, s.area != 1 && Mathf.Min(b.Half.x, b.Half.z) * 2f >= AgentWidth));
             }
             foreach (KeyValuePair<float, bool> t in tops)
             {

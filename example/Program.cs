@@ -28,6 +28,7 @@ for (int i = 0; i < count; i++)
 }
 
 Console.WriteLine("Instinct example: " + count + " monsters, " + seconds + " s");
+float start = Time.time;
 int most = 0, frames = Mathf.FloorToInt(seconds / dt + 0.5f);
 for (int f = 1; f <= frames; f++)
 {
@@ -44,7 +45,7 @@ for (int f = 1; f <= frames; f++)
     most = Math.Max(most, winding);
     if (f % 20 != 0) continue;
     StringBuilder line = new StringBuilder();
-    line.AppendFormat(CultureInfo.InvariantCulture, "t={0,4:0.0}s player health {1,5:0.0} |", Time.time % 10000f, player.GetHealth());
+    line.AppendFormat(CultureInfo.InvariantCulture, "t={0,4:0.0}s player health {1,5:0.0} |", Time.time - start, player.GetHealth());
     for (int i = 0; i < count; i++)
         line.AppendFormat(CultureInfo.InvariantCulture, " #{0}: {1,4:0.0} m, {2} attacks{3} |", i,
             Utils.DistanceXZ(monsters[i].transform.position, player.transform.position), started[i], was[i] ? " (swinging)" : "");

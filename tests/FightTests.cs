@@ -22,9 +22,6 @@ public class FightTests : World
         return list;
     }
 
-    private Director.Member MemberOf(MonsterAI ai)
-        => Director.Fights.TryGetValue(player, out Director.Fight f) ? f.Members.FirstOrDefault(m => m.Ai == ai) : null;
-
     private int Tokens() => Director.Fights.TryGetValue(player, out Director.Fight f) ? f.Members.Count(m => m.Token) : 0;
 
     /// <summary>Records the first moment each monster starts an attack.</summary>
@@ -57,7 +54,7 @@ public class FightTests : World
             most = Mathf.Max(most, Tokens());
             foreach (MonsterAI m in monsters)
             {
-                Director.Member me = MemberOf(m);
+                Director.Member me = MemberOf(player, m);
                 bool now = m.GetComponent<Humanoid>().InAttack();
                 // Only a token holder starts a swing.
                 if (now && !was[m]) Assert.True(me != null && me.Token);
@@ -78,7 +75,7 @@ public class FightTests : World
         Assert.True(waits.Values.Count(n => n > 20) >= 2);
         foreach (MonsterAI m in monsters)
             if (waits[m] > 0) Assert.True(off[m] / waits[m] < 15f);
-        List<float> slots = monsters.Select(m => MemberOf(m).Slot).ToList();
+        List<float> slots = monsters.Select(m => MemberOf(player, m).Slot).ToList();
         for (int i = 0; i < 4; i++)
             for (int j = i + 1; j < 4; j++)
                 Assert.True(Mathf.Abs(Mathf.DeltaAngle(slots[i], slots[j])) > 60f);
@@ -111,7 +108,7 @@ public class FightTests : World
         Host.Run(15f, 0.05f, () =>
         {
             if (charged) return;
-            Director.Member c = monsters.Select(MemberOf).FirstOrDefault(m => m != null && m.Token && m.Charging);
+            Director.Member c = monsters.Select(m => MemberOf(player, m)).FirstOrDefault(m => m != null && m.Token && m.Charging);
             if (c != null) { charged = true; atCharge = Tokens(); }
         });
         Assert.True(charged);
@@ -141,7 +138,7 @@ public class FightTests : World
         Character quiet = monsters[0].GetComponent<Character>();
         quiet.m_tamed = true;
         Host.Run(1.5f);
-        Assert.Null(MemberOf(monsters[0]));
+        Assert.Null(MemberOf(player, monsters[0]));
         quiet.Damage(1000f, player);
         Host.Run(0.3f);
         Assert.False(Director.Shaken(player));

@@ -8,8 +8,6 @@ using Xunit;
 /// <summary>Job 9: flyers round what blocks them; job 10: bridges and beams; job 11: no-climb.</summary>
 public class NavTests : World
 {
-    private static string Mode(MonsterAI ai) => Brain.States.TryGetValue(ai, out Brain.State s) ? s.Mode : "";
-
     private static MonsterAI Flyer(Vector3 at)
     {
         MonsterAI ai = Host.AddMonster("Bat", at, Host.Melee("Bite", damage: 0.1f));

@@ -11,11 +11,6 @@ public class RangedTests : World
 
     public RangedTests() { player = Host.AddPlayer(At(0, 0)); }
 
-    private static string Mode(MonsterAI ai) => Brain.States.TryGetValue(ai, out Brain.State s) ? s.Mode : "";
-
-    private Director.Member MemberOf(MonsterAI ai)
-        => Director.Fights.TryGetValue(player, out Director.Fight f) ? f.Members.FirstOrDefault(m => m.Ai == ai) : null;
-
     private bool Clear(Character c) => !Physics.Linecast(c.m_eye.position, player.GetCenterPoint(), LayerMask.GetMask("Default", "static_solid"));
 
     private static MonsterAI Fighter(Vector3 at, out ItemDrop.ItemData club, out ItemDrop.ItemData bow)
@@ -69,7 +64,7 @@ public class RangedTests : World
             foreach (MonsterAI ai in all)
             {
                 Humanoid me = ai.GetComponent<Humanoid>();
-                Director.Member m = MemberOf(ai);
+                Director.Member m = MemberOf(player, ai);
                 bool now = me.InAttack(), start = now && !was[ai];
                 was[ai] = now;
                 if (m == null || m.Engaged || !Mode(ai).StartsWith("harass")) continue;

@@ -9,8 +9,6 @@ public class ReactionTests : World
 
     public ReactionTests() { player = Host.AddPlayer(At(0, 0)); }
 
-    private static string Mode(MonsterAI ai) => Brain.States.TryGetValue(ai, out Brain.State s) ? s.Mode : "";
-
     [Fact]
     public void AHeavyHitSendsItOnAStepBack()
     {

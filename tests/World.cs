@@ -36,6 +36,12 @@ public abstract class World : IDisposable
     }
 
     protected static Vector3 At(float x, float z) => new Vector3(x, 0f, z);
+
+    /// <summary>What the plug-in's brain last did with the monster.</summary>
+    protected static string Mode(MonsterAI ai) => Brain.States.TryGetValue(ai, out Brain.State s) ? s.Mode : "";
+
+    private protected static Director.Member MemberOf(Character target, MonsterAI ai)
+        => Director.Fights.TryGetValue(target, out Director.Fight f) ? f.Members.Find(m => m.Ai == ai) : null;
 }
 
 [CollectionDefinition("host", DisableParallelization = true)]

@@ -35,7 +35,6 @@ namespace BepInEx
     {
         public string SourceName { get; }
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        public void LogInfo(object data) { Console.WriteLine("[Info   :" + SourceName + "] " + data); }
         public void LogWarning(object data) { Console.WriteLine("[Warning:" + SourceName + "] " + data); }
     }
 

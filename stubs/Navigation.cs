@@ -35,8 +35,6 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position, normal;
-        public float distance;
-        public bool hit;
     }
 
     public struct NavMeshLinkData
@@ -150,8 +148,6 @@ namespace UnityEngine.AI
             hit = default(NavMeshHit);
             if (!Nearest(sourcePosition, maxDistance, out float y)) return false;
             hit.position = new Vector3(sourcePosition.x, y, sourcePosition.z);
-            hit.distance = Mathf.Abs(y - sourcePosition.y);
-            hit.hit = true;
             return true;
         }
 
@@ -163,7 +159,7 @@ namespace UnityEngine.AI
             d.y = 0;
             float len = d.magnitude;
             Vector3 at = sourcePosition;
-            if (!Nearest(at, Step, out float y)) { hit.position = at; hit.hit = true; return true; }
+            if (!Nearest(at, Step, out float y)) { hit.position = at; return true; }
             at.y = y;
             int n = Mathf.Max(1, Mathf.FloorToInt(len / 0.25f) + 1);
             for (int i = 1; i <= n; i++)
@@ -174,8 +170,6 @@ namespace UnityEngine.AI
                 {
                     hit.position = at;
                     hit.normal = -d.normalized;
-                    hit.distance = Utils.DistanceXZ(sourcePosition, at);
-                    hit.hit = true;
                     return true;
                 }
                 next.y = ny;

@@ -30,7 +30,6 @@ public class ZPackage
     public void Write(string v) { writer.Write(v); }
     public bool ReadBool() => reader.ReadBoolean();
     public long ReadLong() => reader.ReadInt64();
-    public string ReadString() => reader.ReadString();
 
     /// <summary>The bytes written, for carrying to the other side.</summary>
     public byte[] GetArray() => stream.ToArray();

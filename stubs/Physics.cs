@@ -98,7 +98,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point, normal;
-        public float distance;
         public Collider collider;
     }
 
@@ -126,7 +125,6 @@ namespace UnityEngine
                 Vector3 o = b.ToLocal(origin), d = Quaternion.Inverse(b.transform.rotation) * dir;
                 if (!Slab(o, d, h, out float t, out Vector3 n) || t > best) continue;
                 best = t;
-                hit.distance = t;
                 hit.point = origin + dir * t;
                 hit.normal = b.ToWorldDir(n);
                 hit.collider = b;

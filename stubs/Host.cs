@@ -166,7 +166,7 @@ public static class Host
         float ground = float.MinValue, half = c.m_radius * 0.5f;
         foreach (Vector3 foot in new[] { Vector3.zero, Vector3.right * half, Vector3.left * half, Vector3.forward * half, Vector3.back * half })
         {
-            ZoneSystem.instance.GetSolidHeight(next + foot, out float under, (int)Step);
+            ZoneSystem.instance.GetSolidHeight(next + foot + Vector3.up * Step, out float under, 0);
             ground = Mathf.Max(ground, under);
         }
         if (!c.IsFlying() || next.y < ground)

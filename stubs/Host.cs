@@ -127,15 +127,8 @@ public static class Host
     /// <summary>A box that stands in the body's way at this point, above a step.</summary>
     private static bool Walled(Vector3 p, float y, float height, float step = Step)
     {
-        foreach (GameObject g in GameObject.All)
-        {
-            if ((BaseAI.SolidMask & (1 << g.layer)) == 0) continue;
-            foreach (BoxCollider b in g.GetComponents<BoxCollider>())
-            {
-                if (!b.enabled || b.isTrigger || !b.TopAt(p, out float top)) continue;
-                if (top > y + step && b.bounds.min.y < y + height) return true;
-            }
-        }
+        foreach (BoxCollider b in Physics.Boxes(BaseAI.SolidMask))
+            if (b.TopAt(p, out float top) && top > y + step && b.bounds.min.y < y + height) return true;
         return false;
     }
 

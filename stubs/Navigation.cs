@@ -64,13 +64,9 @@ namespace UnityEngine.AI
         public static void CollectSources(Bounds includedWorldBounds, int includedLayerMask, NavMeshCollectGeometry geometry, int defaultArea, List<NavMeshBuildMarkup> markups, List<NavMeshBuildSource> results)
         {
             results.Clear();
-            foreach (GameObject g in GameObject.All)
-            {
-                if ((includedLayerMask & (1 << g.layer)) == 0) continue;
-                foreach (BoxCollider b in g.GetComponents<BoxCollider>())
-                    if (b.enabled && !b.isTrigger && b.bounds.Intersects(includedWorldBounds))
-                        results.Add(new NavMeshBuildSource { area = defaultArea, component = b });
-            }
+            foreach (BoxCollider b in Physics.Boxes(includedLayerMask))
+                if (b.bounds.Intersects(includedWorldBounds))
+                    results.Add(new NavMeshBuildSource { area = defaultArea, component = b });
         }
     }
 

@@ -103,7 +103,8 @@ namespace UnityEngine
 
     public static class Physics
     {
-        private static IEnumerable<BoxCollider> Boxes(int mask)
+        /// <summary>The enabled, non-trigger box colliders in the masked layers.</summary>
+        internal static IEnumerable<BoxCollider> Boxes(int mask)
         {
             foreach (GameObject g in GameObject.All.ToArray())
             {

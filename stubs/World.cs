@@ -19,13 +19,9 @@ public class ZoneSystem : MonoBehaviour
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
     {
         height = m_groundHeight;
-        foreach (GameObject g in GameObject.All)
-        {
-            if ((BaseAI.SolidMask & (1 << g.layer)) == 0) continue;
-            foreach (BoxCollider b in g.GetComponents<BoxCollider>())
-                if (b.enabled && !b.isTrigger && b.TopAt(p, out float top) && top <= p.y + heightMargin && top > height)
-                    height = top;
-        }
+        foreach (BoxCollider b in Physics.Boxes(BaseAI.SolidMask))
+            if (b.TopAt(p, out float top) && top <= p.y + heightMargin && top > height)
+                height = top;
         return true;
     }
 }

@@ -98,14 +98,14 @@ public class BaseAI : MonoBehaviour
 
     /// <summary>There is no water in the stand-in's world.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected void MoveToWater(float dt, float maxRange)
+    protected void MoveToWater(float dt, float range)
     {
         StopMoving();
     }
 
     /// <summary>There is no fire in the stand-in's world, so this never takes over.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected bool AvoidFire(float dt, Character moveToTarget, bool superAfraid) => false;
+    protected bool AvoidFire(float dt, Character target, bool afraid) => false;
 
     /// <summary>Circles the point at the given distance.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -195,7 +195,6 @@ public class MonsterAI : BaseAI
                 SetAlerted(true);
             }
             else m_timeSinceSensedTargetCreature += dt;
-            if (m_timeSinceSensedTargetCreature > 30f) m_targetCreature = null;
         }
         if (m_targetCreature == null)
         {
@@ -236,16 +235,16 @@ public class MonsterAI : BaseAI
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private ItemDrop.ItemData SelectBestAttack(Humanoid humanoid, float dt)
+    private ItemDrop.ItemData SelectBestAttack(Humanoid h, float dt)
     {
         m_updateWeaponTimer -= dt;
         // No weapon changes in the middle of an attack.
-        if (!humanoid.InAttack() && (m_updateWeaponTimer <= 0f || humanoid.GetCurrentWeapon() == null))
+        if (!h.InAttack() && (m_updateWeaponTimer <= 0f || h.GetCurrentWeapon() == null))
         {
             m_updateWeaponTimer = 1f;
-            humanoid.EquipBestWeapon(m_targetCreature);
+            h.EquipBestWeapon(m_targetCreature);
         }
-        return humanoid.GetCurrentWeapon();
+        return h.GetCurrentWeapon();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

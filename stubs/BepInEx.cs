@@ -3,6 +3,7 @@
 // writes its .cfg file. Written from what the plug-in and its tests call; it is not the loader.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using BepInEx.Configuration;
@@ -15,27 +16,25 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
 
         public BepInPlugin(string guid, string name, string version)
         {
             GUID = guid;
             Name = name;
-            Version = version;
         }
     }
 
     public static class Paths
     {
         /// <summary>The folder of the plug-ins' config files.</summary>
-        public static string ConfigPath = Path.Combine(Path.GetTempPath(), "BepInEx", "config");
+        public static string ConfigPath = Path.Combine(Path.GetTempPath(), "plugin-config");
     }
 
     public class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        public void LogWarning(object data) { Console.WriteLine("[Warning:" + SourceName + "] " + data); }
+        private readonly string name;
+        public ManualLogSource(string name) { this.name = name; }
+        public void LogWarning(object data) { Console.WriteLine("[Warning:" + name + "] " + data); }
     }
 
     /// <summary>Its config file is named after the plug-in's GUID, as the loader names it.</summary>
@@ -55,49 +54,51 @@ namespace BepInEx
 
 namespace BepInEx.Configuration
 {
-    public abstract class ConfigEntryBase
+    public sealed class ConfigEntry<T>
     {
-        public string Section { get; internal set; }
-        public string Key { get; internal set; }
-        public string Description { get; internal set; }
-        public abstract object BoxedValue { get; set; }
-        internal abstract string Default { get; }
-    }
-
-    public sealed class ConfigEntry<T> : ConfigEntryBase
-    {
-        internal T DefaultValue;
         public T Value { get; set; }
-
-        public override object BoxedValue
-        {
-            get => Value;
-            set => Value = (T)value;
-        }
-
-        internal override string Default => ConfigFile.Text(DefaultValue);
     }
 
-    /// <summary>Sections of "Key = value" lines, each entry under "## description" and "# Default value: x".</summary>
+    /// <summary>Sections of "key = value" lines, each entry under its description as a comment.</summary>
     public class ConfigFile
     {
-        private readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
+        /// <summary>A bound entry: where it stands in the file, and its value as text either way.</summary>
+        private class Entry
+        {
+            public string Section, Key, Description;
+            public Func<string> Get;
+            public Action<string> Set;
+        }
+
+        private readonly List<Entry> entries = new List<Entry>();
         private Dictionary<string, string> read = new Dictionary<string, string>();
 
         public string ConfigFilePath { get; }
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string path, bool save)
         {
-            ConfigFilePath = configPath;
-            if (File.Exists(configPath)) read = Parse();
-            else if (saveOnInit) Save();
+            ConfigFilePath = path;
+            if (File.Exists(path)) read = Parse();
+            else if (save) Save();
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            ConfigEntry<T> e = new ConfigEntry<T> { Section = section, Key = key, Description = description, DefaultValue = defaultValue, Value = defaultValue };
-            if (read.TryGetValue(section + "." + key, out string text)) Set(e, text);
-            entries.Add(e);
+            ConfigEntry<T> e = new ConfigEntry<T> { Value = defaultValue };
+            Entry line = new Entry
+            {
+                Section = section,
+                Key = key,
+                Description = description,
+                Get = () => e.Value is bool b ? (b ? "true" : "false") : Convert.ToString(e.Value, CultureInfo.InvariantCulture),
+                Set = text =>
+                {
+                    try { e.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
+                    catch (FormatException) { }
+                },
+            };
+            if (read.TryGetValue(section + "." + key, out string text)) line.Set(text);
+            entries.Add(line);
             Save();
             return e;
         }
@@ -106,15 +107,8 @@ namespace BepInEx.Configuration
         public void Reload()
         {
             read = Parse();
-            foreach (ConfigEntryBase e in entries)
-                if (read.TryGetValue(e.Section + "." + e.Key, out string text)) Set(e, text);
-        }
-
-        private static void Set(ConfigEntryBase e, string text)
-        {
-            Type t = e.BoxedValue.GetType();
-            try { e.BoxedValue = Convert.ChangeType(text, t, System.Globalization.CultureInfo.InvariantCulture); }
-            catch (FormatException) { }
+            foreach (Entry e in entries)
+                if (read.TryGetValue(e.Section + "." + e.Key, out string text)) e.Set(text);
         }
 
         private Dictionary<string, string> Parse()
@@ -132,26 +126,20 @@ namespace BepInEx.Configuration
             return d;
         }
 
-        internal static string Text(object v)
-            => v is bool b ? (b ? "true" : "false") : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
-
         private void Save()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
             List<string> lines = new List<string>();
             string section = null;
-            foreach (ConfigEntryBase e in entries)
+            foreach (Entry e in entries)
             {
                 if (e.Section != section)
                 {
                     section = e.Section;
                     lines.Add("[" + section + "]");
-                    lines.Add("");
                 }
-                lines.Add("## " + e.Description);
-                lines.Add("# Default value: " + e.Default);
-                lines.Add(e.Key + " = " + Text(e.BoxedValue));
-                lines.Add("");
+                lines.Add("# " + e.Description);
+                lines.Add(e.Key + " = " + e.Get());
             }
             File.WriteAllLines(ConfigFilePath, lines);
         }

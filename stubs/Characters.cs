@@ -77,7 +77,7 @@ public class Character : MonoBehaviour
 
     public void SetMoveDir(Vector3 dir) { m_moveDir = dir; }
     public void SetRun(bool run) { m_run = run; }
-    public void SetLookDir(Vector3 dir, float transitionTime = 0f) { m_lookDir = dir.normalized; }
+    public void SetLookDir(Vector3 dir, float turnTime = 0f) { m_lookDir = dir.normalized; }
     public Vector3 GetLookDir() => m_lookDir.sqrMagnitude > 0f ? m_lookDir : transform.forward;
     internal Vector3 MoveDir => m_moveDir;
     internal bool Run => m_run;
@@ -127,7 +127,7 @@ public class Humanoid : Character
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
     public override bool InAttack() => m_currentAttack != null;
 
-    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    public bool EquipItem(ItemDrop.ItemData item, bool effects = true)
     {
         if (item == null || !m_inventory.GetAllItems().Contains(item)) return false;
         m_rightItem = item;
@@ -136,9 +136,9 @@ public class Humanoid : Character
 
     /// <summary>The longest-reaching weapon against a target more than 8 m off, else the nearest-reaching one.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void EquipBestWeapon(Character targetCreature)
+    public void EquipBestWeapon(Character enemy)
     {
-        bool far = targetCreature != null && Utils.DistanceXZ(targetCreature.transform.position, transform.position) > 8f;
+        bool far = enemy != null && Utils.DistanceXZ(enemy.transform.position, transform.position) > 8f;
         ItemDrop.ItemData best = null;
         foreach (ItemDrop.ItemData it in m_inventory.GetAllItems())
         {
@@ -150,7 +150,7 @@ public class Humanoid : Character
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool StartAttack(Character target, bool secondaryAttack)
+    public bool StartAttack(Character target, bool secondary)
     {
         ItemDrop.ItemData w = m_rightItem;
         if (InAttack() || w == null) return false;
@@ -187,13 +187,11 @@ public class Player : Humanoid
     public float GetAttackDrawPercentage() => m_drawPercentage;
 }
 
-public class ItemDrop : MonoBehaviour
+public class ItemDrop
 {
-    public ItemData m_itemData = new ItemData();
-
     public class ItemData
     {
-        public enum AiTarget { Enemy, FriendHurt, Friend }
+        public enum AiTarget { Enemy }
 
         public SharedData m_shared = new SharedData();
         public float m_lastAttackTime = -1000f;
@@ -285,8 +283,6 @@ public class Attack
 
 public struct ZDOID
 {
-    public long UserID;
-    public uint ID;
 }
 
 /// <summary>Effects named in the list are made as objects at the spot.</summary>

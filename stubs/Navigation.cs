@@ -7,7 +7,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.AI
 {
-    public enum NavMeshCollectGeometry { RenderMeshes, PhysicsColliders }
+    public enum NavMeshCollectGeometry { PhysicsColliders }
 
     public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
 
@@ -61,12 +61,12 @@ namespace UnityEngine.AI
     {
         /// <summary>Every enabled, non-trigger box collider in the layers that touches the bounds.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public static void CollectSources(Bounds includedWorldBounds, int includedLayerMask, NavMeshCollectGeometry geometry, int defaultArea, List<NavMeshBuildMarkup> markups, List<NavMeshBuildSource> results)
+        public static void CollectSources(Bounds bounds, int mask, NavMeshCollectGeometry geometry, int area, List<NavMeshBuildMarkup> markups, List<NavMeshBuildSource> results)
         {
             results.Clear();
-            foreach (BoxCollider b in Physics.Boxes(includedLayerMask))
-                if (b.bounds.Intersects(includedWorldBounds))
-                    results.Add(new NavMeshBuildSource { area = defaultArea, component = b });
+            foreach (BoxCollider b in Physics.Boxes(mask))
+                if (b.bounds.Intersects(bounds))
+                    results.Add(new NavMeshBuildSource { area = area, component = b });
         }
     }
 
@@ -126,12 +126,12 @@ namespace UnityEngine.AI
             return all;
         }
 
-        private static bool Nearest(Vector3 p, float maxDistance, out float y)
+        private static bool Nearest(Vector3 p, float range, out float y)
         {
             y = 0f;
             float best = float.MaxValue;
             foreach (float s in Surfaces(p))
-                if (Mathf.Abs(s - p.y) <= maxDistance && Mathf.Abs(s - p.y) < best)
+                if (Mathf.Abs(s - p.y) <= range && Mathf.Abs(s - p.y) < best)
                 {
                     best = Mathf.Abs(s - p.y);
                     y = s;
@@ -139,28 +139,28 @@ namespace UnityEngine.AI
             return best < float.MaxValue;
         }
 
-        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, NavMeshQueryFilter filter)
+        public static bool SamplePosition(Vector3 from, out NavMeshHit hit, float range, NavMeshQueryFilter filter)
         {
             hit = default(NavMeshHit);
-            if (!Nearest(sourcePosition, maxDistance, out float y)) return false;
-            hit.position = new Vector3(sourcePosition.x, y, sourcePosition.z);
+            if (!Nearest(from, range, out float y)) return false;
+            hit.position = new Vector3(from.x, y, from.z);
             return true;
         }
 
         /// <summary>Walks the surface from a toward b; true with the last good point where it breaks.</summary>
-        public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, NavMeshQueryFilter filter)
+        public static bool Raycast(Vector3 from, Vector3 to, out NavMeshHit hit, NavMeshQueryFilter filter)
         {
             hit = default(NavMeshHit);
-            Vector3 d = targetPosition - sourcePosition;
+            Vector3 d = to - from;
             d.y = 0;
             float len = d.magnitude;
-            Vector3 at = sourcePosition;
+            Vector3 at = from;
             if (!Nearest(at, Step, out float y)) { hit.position = at; return true; }
             at.y = y;
             int n = Mathf.Max(1, Mathf.FloorToInt(len / 0.25f) + 1);
             for (int i = 1; i <= n; i++)
             {
-                Vector3 next = sourcePosition + d * (i / (float)n);
+                Vector3 next = from + d * (i / (float)n);
                 next.y = at.y;
                 if (!Nearest(next, Step, out float ny))
                 {
@@ -182,12 +182,12 @@ namespace UnityEngine.AI
         }
 
         /// <summary>Straight when the surface holds; otherwise through one added link of the agent type.</summary>
-        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, NavMeshQueryFilter filter, NavMeshPath path)
+        public static bool CalculatePath(Vector3 from, Vector3 to, NavMeshQueryFilter filter, NavMeshPath path)
         {
             path.status = NavMeshPathStatus.PathInvalid;
             path.corners = new Vector3[0];
-            if (!Nearest(sourcePosition, Step, out float sy) || !Nearest(targetPosition, 2f, out float ty)) return false;
-            Vector3 a = new Vector3(sourcePosition.x, sy, sourcePosition.z), b = new Vector3(targetPosition.x, ty, targetPosition.z);
+            if (!Nearest(from, Step, out float sy) || !Nearest(to, 2f, out float ty)) return false;
+            Vector3 a = new Vector3(from.x, sy, from.z), b = new Vector3(to.x, ty, to.z);
             if (Straight(a, b))
             {
                 path.corners = new[] { a, b };

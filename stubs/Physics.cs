@@ -21,7 +21,7 @@ namespace UnityEngine
                && min.z <= o.max.z && max.z >= o.min.z;
     }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore }
 
     public class Collider : Component
     {
@@ -115,12 +115,12 @@ namespace UnityEngine
         }
 
         /// <summary>A sphere moved along a ray against every box, each grown by the radius.</summary>
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask)
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hit, float distance, int mask)
         {
             hit = default(RaycastHit);
             Vector3 dir = direction.normalized;
-            float best = maxDistance;
-            foreach (BoxCollider b in Boxes(layerMask))
+            float best = distance;
+            foreach (BoxCollider b in Boxes(mask))
             {
                 Vector3 h = b.Half + Vector3.one * radius;
                 Vector3 o = b.ToLocal(origin), d = Quaternion.Inverse(b.transform.rotation) * dir;
@@ -133,16 +133,16 @@ namespace UnityEngine
             return hit.collider != null;
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask)
-            => SphereCast(origin, 0f, direction, out hit, maxDistance, layerMask);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float distance, int mask)
+            => SphereCast(origin, 0f, direction, out hit, distance, mask);
 
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask)
-            => Raycast(start, end - start, out _, (end - start).magnitude, layerMask);
+        public static bool Linecast(Vector3 start, Vector3 end, int mask)
+            => Raycast(start, end - start, out _, (end - start).magnitude, mask);
 
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int mask, QueryTriggerInteraction triggers)
         {
             int n = 0;
-            foreach (BoxCollider b in Boxes(layerMask))
+            foreach (BoxCollider b in Boxes(mask))
             {
                 if (n >= results.Length) break;
                 Vector3 l = b.ToLocal(position), h = b.Half;

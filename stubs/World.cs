@@ -16,11 +16,11 @@ public class ZoneSystem : MonoBehaviour
     private void Awake() { instance = this; }
 
     /// <summary>The highest surface over the point that is not above it by more than the margin.</summary>
-    public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
+    public bool GetSolidHeight(Vector3 p, out float height, int margin = 1000)
     {
         height = m_groundHeight;
         foreach (BoxCollider b in Physics.Boxes(BaseAI.SolidMask))
-            if (b.TopAt(p, out float top) && top <= p.y + heightMargin && top > height)
+            if (b.TopAt(p, out float top) && top <= p.y + margin && top > height)
                 height = top;
         return true;
     }
@@ -42,10 +42,10 @@ public class Pathfinding : MonoBehaviour
 
     private void Awake() { instance = this; }
 
-    private AgentSettings GetSettings(AgentType agentType)
+    private AgentSettings GetSettings(AgentType agent)
     {
-        if (!settings.TryGetValue(agentType, out AgentSettings s))
-            settings[agentType] = s = new AgentSettings { m_build = new NavMeshBuildSettings { agentTypeID = (int)agentType + 1 } };
+        if (!settings.TryGetValue(agent, out AgentSettings s))
+            settings[agent] = s = new AgentSettings { m_build = new NavMeshBuildSettings { agentTypeID = (int)agent + 1 } };
         return s;
     }
 
@@ -65,24 +65,24 @@ public class Pathfinding : MonoBehaviour
         NavMesh.Build(ZoneSystem.instance != null ? ZoneSystem.instance.m_groundHeight : 0f, sources);
     }
 
-    private static NavMeshQueryFilter Filter(AgentType agentType)
-        => new NavMeshQueryFilter { agentTypeID = (int)agentType + 1, areaMask = NavMesh.AllAreas };
+    private static NavMeshQueryFilter Filter(AgentType agent)
+        => new NavMeshQueryFilter { agentTypeID = (int)agent + 1, areaMask = NavMesh.AllAreas };
 
     /// <summary>The path's corners after the start; a partial path counts unless a full one is required.</summary>
-    public bool GetPath(Vector3 from, Vector3 to, List<Vector3> path, AgentType agentType, bool requireFullPath = false, bool cleanup = true, bool havePartialPath = false)
+    public bool GetPath(Vector3 from, Vector3 to, List<Vector3> path, AgentType agent, bool full = false, bool tidy = true, bool partial = false)
     {
         path.Clear();
         NavMeshPath p = new NavMeshPath();
-        if (!NavMesh.CalculatePath(from, to, Filter(agentType), p)) return false;
-        if (p.status != NavMeshPathStatus.PathComplete && requireFullPath) return false;
+        if (!NavMesh.CalculatePath(from, to, Filter(agent), p)) return false;
+        if (p.status != NavMeshPathStatus.PathComplete && full) return false;
         for (int i = 1; i < p.corners.Length; i++) path.Add(p.corners[i]);
         return true;
     }
 
-    public bool HavePath(Vector3 from, Vector3 to, AgentType agentType)
+    public bool HavePath(Vector3 from, Vector3 to, AgentType agent)
     {
         NavMeshPath p = new NavMeshPath();
-        return NavMesh.CalculatePath(from, to, Filter(agentType), p) && p.status == NavMeshPathStatus.PathComplete;
+        return NavMesh.CalculatePath(from, to, Filter(agent), p) && p.status == NavMeshPathStatus.PathComplete;
     }
 }
 

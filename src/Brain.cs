@@ -920,9 +920,9 @@ namespace Instinct
 
             if (ranged)
             {
-                // Ranged ring at 0.6 of range (0.85 for far), kept between rMin + 2 and range - 1.
-                // Example: range 20, rMin 0 gives 12, or 17 for far.
-                float ring = Mathf.Clamp(range * (s.Style == "far" ? 0.85f : 0.6f), rMin + 2f, range - 1f);
+                // Ranged ring at 0.6 of range (0.85 for far), kept between rMin + 2 and 0.8 of range - 1.
+                // Example: range 20, rMin 0 gives 12, or 15 for far.
+                float ring = Mathf.Clamp(range * (s.Style == "far" ? 0.85f : 0.6f), rMin + 2f, range * 0.8f - 1f);
                 bool role = RangedRole(ai, t);
                 // Only within the 80% of range that RangedAllowed lets loose from; standing to
                 // shoot from further out never fires.

@@ -21,27 +21,34 @@ public class RangedTests : World
     }
 
     [Fact]
-    public void AnArcherKeepsItsRingAndShootsFromIt()
+    public void ArchersKeepTheirRingsAndShootFromThem()
     {
         Plugin.Harass = new Plugin.Fixed<bool>(false);
-        ItemDrop.ItemData bow = Host.Bow("Bow");
-        MonsterAI ai = Host.AddMonster("Archer", At(0, 30), bow);
-        Humanoid me = ai.GetComponent<Humanoid>();
-        float ring = Mathf.Clamp(20f * 0.6f, 3f + 2f, 20f - 1f) + player.GetRadius();
-        int shots = 0;
-        bool was = false;
-        List<float> waiting = new List<float>();
+        // The default style's ring is 0.6 of range; the far style's 0.85, held inside the 0.8 it may loose from.
+        MonsterAI[] archers = { Host.AddMonster("Archer", At(0, 30), Host.Bow("Bow")), Host.AddMonster("GoblinArcher", At(0, -30), Host.Bow("Bow")) };
+        float[] rings = { Mathf.Clamp(20f * 0.6f, 3f + 2f, 20f * 0.8f - 1f), Mathf.Clamp(20f * 0.85f, 3f + 2f, 20f * 0.8f - 1f) };
+        int[] shots = new int[2];
+        bool[] was = new bool[2];
+        List<float>[] waiting = { new List<float>(), new List<float>() };
         Host.Run(20f, 0.05f, () =>
         {
-            if (me.InAttack() && !was) shots++;
-            was = me.InAttack();
-            if (Time.time % 100f > 10f && Mode(ai) == "wait") waiting.Add(Utils.DistanceXZ(me.transform.position, player.transform.position));
+            for (int i = 0; i < 2; i++)
+            {
+                Humanoid me = archers[i].GetComponent<Humanoid>();
+                if (me.InAttack() && !was[i]) shots[i]++;
+                was[i] = me.InAttack();
+                if (Time.time % 100f > 10f && Mode(archers[i]) == "wait") waiting[i].Add(Utils.DistanceXZ(me.transform.position, player.transform.position));
+            }
         });
-        Assert.True(shots >= 3);
         Assert.True(player.GetHealth() < player.GetMaxHealth());
-        Assert.NotEmpty(waiting);
-        // It closed from 30 m to shoot, and keeps working in toward the ring between shots.
-        Assert.All(waiting, d => Assert.InRange(d, ring - 1f, ring + 2f));
+        Assert.All(shots, n => Assert.True(n >= 3));
+        for (int i = 0; i < 2; i++)
+        {
+            Assert.NotEmpty(waiting[i]);
+            // It closed from 30 m to shoot, and keeps working in toward its ring between shots.
+            float ring = rings[i] + player.GetRadius();
+            Assert.All(waiting[i], d => Assert.InRange(d, ring - 1f, ring + 2f));
+        }
     }
 
     [Fact]

@@ -241,13 +241,14 @@ public class Attack
     /// <returns>True once the attack is over.</returns>
     internal bool Update()
     {
-        float t = Time.time - m_start;
-        if (!m_triggered && t >= m_windup - 1e-4f)
+        // Due on the frame nearest its time, whatever the rounding of a large Time.time.
+        float t = Time.time - m_start + Time.deltaTime * 0.5f;
+        if (!m_triggered && t >= m_windup)
         {
             m_triggered = true;
             OnAttackTrigger();
         }
-        return t >= m_duration - 1e-4f || m_character == null || m_character.IsDead();
+        return t >= m_duration || m_character == null || m_character.IsDead();
     }
 
     /// <summary>Melee strikes every enemy within reach in front of the origin; a shot strikes the

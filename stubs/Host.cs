@@ -11,13 +11,16 @@ public static class Host
 {
     private const float Step = 0.6f;
     private static readonly Dictionary<Type, MethodInfo> updates = new Dictionary<Type, MethodInfo>();
+    /// <summary>The host's clock, counted exactly; Time.time is handed its value each frame.</summary>
+    private static double clock;
 
     /// <summary>Clears the world and makes a new one with flat ground at the given height. Time
     /// goes on, as it does in one running game, to the next whole hundred seconds, so each world
     /// starts at the same phase of every timer.</summary>
     public static void Reset(float groundHeight = 0f, int seed = 1)
     {
-        Time.time = (float)Math.Ceiling((Time.time + 1f) / 100f) * 100f;
+        clock = Math.Ceiling((clock + 1.0) / 100.0) * 100.0;
+        Time.time = (float)clock;
         foreach (GameObject g in GameObject.All.ToArray())
             if (g.transform.parent == null) UnityEngine.Object.Destroy(g);
         UnityEngine.AI.NavMesh.Clear();
@@ -93,7 +96,8 @@ public static class Host
     public static void Tick(float dt)
     {
         Time.deltaTime = dt;
-        Time.time += dt;
+        clock += dt;
+        Time.time = (float)clock;
         if (Pathfinding.instance != null) Pathfinding.instance.UpdateNavmesh();
         foreach (GameObject g in GameObject.All.ToArray())
             foreach (Component c in g.Components.ToArray())

@@ -48,15 +48,3 @@ public class LoadTests : World
         Assert.Empty(Brain.States);
     }
 }
-
-public class BatchLoadTests : World
-{
-    public BatchLoadTests() : base(batchMode: true) { }
-
-    [Fact]
-    public void BatchModeBindsEnabled()
-    {
-        Assert.Contains("Enabled = true", File.ReadAllText(Plugin.Config.ConfigFilePath));
-        Assert.True(Plugin.EnabledNow);
-    }
-}

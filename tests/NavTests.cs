@@ -49,12 +49,11 @@ public class NavTests : World
     }
 
     /// <summary>Two cliffs 4 m high with a 4 m gap, and a beam across it level with their tops.</summary>
-    private static GameObject Gap(float floor = 0f)
+    private static GameObject Gap(float width = 0.4f)
     {
         Host.AddBox("cliff", new Vector3(-12f, 2f, 0f), new Vector3(20f, 4f, 20f));
         Host.AddBox("cliff", new Vector3(12f, 2f, 0f), new Vector3(20f, 4f, 20f));
-        if (floor > 0f) Host.AddBox("ledge", new Vector3(0f, floor / 2f, 0f), new Vector3(4f, floor, 20f));
-        return Host.AddBox("beam", new Vector3(0f, 3.9f, 0f), new Vector3(6f, 0.2f, 0.4f), layer: "piece", piece: true);
+        return Host.AddBox("beam", new Vector3(0f, 3.9f, 0f), new Vector3(6f, 0.2f, width), layer: "piece", piece: true);
     }
 
     [Fact]
@@ -80,7 +79,8 @@ public class NavTests : World
     [Fact]
     public void NoLinkWhereTheGroundAlreadyWalks()
     {
-        Gap(floor: 3.6f);
+        // A beam wider than an agent: the navmesh walks along its top.
+        Gap(width: 1f);
         Host.AddPlayer(new Vector3(8f, 4f, 0f));
         Host.AddMonster("Goblin", new Vector3(-8f, 4f, 3f), Host.Melee("Club"));
         Host.Run(6f);

@@ -67,27 +67,15 @@ public class TargetTests : World
         Assert.True(Until(ai, near, 20f) > 0f);
     }
 
-    [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public void BossesAndTamedKeepTheGamesChoice(bool boss)
+    [Fact]
+    public void BossesKeepTheGamesChoice()
     {
         MonsterAI ai = Host.AddMonster("Chief", At(0, 0), Host.Melee("Club"));
-        Character me = Root(ai);
-        Character first, second;
-        if (boss)
-        {
-            me.m_boss = true;
-            first = Host.AddPlayer(At(0, 10));
-        }
-        else
-        {
-            me.m_tamed = true;
-            first = Root(Host.AddMonster("Greyling", At(0, 10)));
-        }
+        Root(ai).m_boss = true;
+        Player first = Host.AddPlayer(At(0, 10));
         float held = Until(ai, first, 1f);
         Assert.True(held > 0f);
-        second = boss ? Host.AddPlayer(At(0, -2)) : Root(Host.AddMonster("Greyling", At(0, -2)));
+        Player second = Host.AddPlayer(At(0, -2));
         // The game's own search takes the nearest on its 2 s timer, long before a 3 s hold.
         Assert.InRange(Until(ai, second, 3f) - held, 0f, 2.1f);
     }

@@ -22,6 +22,11 @@ public abstract class World : IDisposable
         Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "instinct-tests", Guid.NewGuid().ToString("N"));
         Application.isBatchMode = batchMode;
         Host.Reset();
+        // NavLinks' tables are static and outlive a world; each test starts with them empty, as a
+        // fresh process has them.
+        foreach (FieldInfo f in typeof(NavLinks).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
+            if (f.IsInitOnly) f.FieldType.GetMethod("Clear").Invoke(f.GetValue(null), null);
+            else f.SetValue(null, Activator.CreateInstance(f.FieldType));
         Loader = new GameObject("BepInEx_Manager");
         Plugin = Loader.AddComponent<Plugin>();
     }

@@ -11,9 +11,11 @@ public class NoStackTests : World
         Character under = below.GetComponent<Character>();
         MonsterAI above = Host.AddMonster("Goblin", new Vector3(0.1f, under.GetHeight(), 0f), Host.Melee("Club"));
         Character top = above.GetComponent<Character>();
+        // It can't walk off: the body itself is slid off what it rests on.
+        top.m_walkSpeed = top.m_runSpeed = 0f;
         Host.Run(0.1f);
         Assert.True(top.transform.position.y > 1f);
-        Host.Run(1f);
+        Host.Run(1.5f);
         Assert.True(top.transform.position.y < 0.05f);
         Assert.True(Utils.DistanceXZ(top.transform.position, under.transform.position) > 0.9f);
     }

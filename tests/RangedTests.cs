@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
 using Instinct;
 using UnityEngine;
 using Xunit;
@@ -51,9 +52,19 @@ public class RangedTests : World
         }
     }
 
+    /// <summary>The weapon the game's loop works with, each monster's last pick.</summary>
+    private static readonly Dictionary<MonsterAI, ItemDrop.ItemData> picked = new Dictionary<MonsterAI, ItemDrop.ItemData>();
+
+    private static void Picked(MonsterAI __instance, ItemDrop.ItemData __result) { picked[__instance] = __result; }
+
     [Fact]
     public void BenchedMembersHarassFromTheirSlots()
     {
+        // A ring inside 8 m, where the game's own pick would be the club.
+        Plugin.HarassRing = new Plugin.Fixed<float>(0.3f);
+        Harmony observe = new Harmony("tests.observe");
+        observe.Patch(AccessTools.Method(typeof(MonsterAI), "SelectBestAttack"), postfix: new HarmonyMethod(typeof(RangedTests), nameof(Picked)));
+        picked.Clear();
         List<MonsterAI> all = new List<MonsterAI>();
         Dictionary<MonsterAI, ItemDrop.ItemData> bows = new Dictionary<MonsterAI, ItemDrop.ItemData>();
         for (int i = 0; i < 4; i++)
@@ -64,30 +75,39 @@ public class RangedTests : World
             bows[ai] = bow;
         }
         Dictionary<MonsterAI, bool> was = all.ToDictionary(m => m, m => false);
-        int throws = 0, benched = 0;
+        Dictionary<MonsterAI, float> heldAt = all.ToDictionary(m => m, m => -1000f);
+        int throws = 0, benched = 0, held = 0;
         List<float> standOff = new List<float>();
-        Host.Run(20f, 0.05f, () =>
+        try
         {
-            foreach (MonsterAI ai in all)
+            Host.Run(20f, 0.05f, () =>
             {
-                Humanoid me = ai.GetComponent<Humanoid>();
-                Director.Member m = MemberOf(player, ai);
-                bool now = me.InAttack(), start = now && !was[ai];
-                was[ai] = now;
-                if (m == null || m.Engaged || !Mode(ai).StartsWith("harass")) continue;
-                benched++;
-                Assert.Same(bows[ai], me.GetCurrentWeapon());
-                if (Mode(ai) == "harass") standOff.Add(Utils.DistanceXZ(me.transform.position, player.transform.position));
-                if (!start) continue;
-                throws++;
-                Assert.True(Mathf.Abs(Mathf.DeltaAngle(Brain.AngleAround(player.transform.position, me.transform.position), m.Slot)) < 50f);
-                Assert.True(Clear(me));
-            }
-        });
+                foreach (MonsterAI ai in all)
+                {
+                    Humanoid me = ai.GetComponent<Humanoid>();
+                    Director.Member m = MemberOf(player, ai);
+                    bool now = me.InAttack(), start = now && !was[ai];
+                    was[ai] = now;
+                    // While harass holds the bow, the game's loop works with it too.
+                    if (Time.time - heldAt[ai] <= 0.5f) { Assert.Same(bows[ai], picked[ai]); held++; }
+                    heldAt[ai] = Brain.States.TryGetValue(ai, out Brain.State st) ? st.HarassAt : -1000f;
+                    if (m == null || m.Engaged || !Mode(ai).StartsWith("harass")) continue;
+                    benched++;
+                    Assert.Same(bows[ai], me.GetCurrentWeapon());
+                    if (Mode(ai) == "harass") standOff.Add(Utils.DistanceXZ(me.transform.position, player.transform.position));
+                    if (!start) continue;
+                    throws++;
+                    Assert.True(Mathf.Abs(Mathf.DeltaAngle(Brain.AngleAround(player.transform.position, me.transform.position), m.Slot)) < 50f);
+                    Assert.True(Clear(me));
+                }
+            });
+        }
+        finally { observe.UnpatchAll("tests.observe"); }
         Assert.True(Director.Fights[player].Members.Count(m => m.Engaged) == Plugin.Tokens.Value);
         Assert.True(benched > 0);
+        Assert.True(held > 0);
         Assert.True(throws > 0);
-        // The harass ring: melee reach and gap, at least 9 m, held to within 3 m.
+        // The harass ring: melee reach and gap, at least min(9 m, 0.3 of range), held to within 3 m.
         float ring = Mathf.Max(2f + Plugin.RingGap.Value, Mathf.Min(9f, 20f * Plugin.HarassRing.Value)) + player.GetRadius();
         Assert.InRange(standOff.Average(), ring - 3f, ring + 3f);
     }

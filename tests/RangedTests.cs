@@ -126,6 +126,8 @@ public class RangedTests : World
         MonsterAI firstSup = null;
         Host.Run(20f, 0.05f, () =>
         {
+            // Once one is picked, the pick is made anew every frame: it falls to the same one again.
+            if (firstSup != null) Director.Fights[player].Sup = null;
             for (int i = 0; i < 3; i++)
                 for (GameObject fx = GameObject.Find("shout" + i); fx != null; fx = GameObject.Find("shout" + i))
                 {
@@ -136,6 +138,7 @@ public class RangedTests : World
         });
         Assert.NotNull(firstSup);
         Assert.Equal(firstSup, all[shouts.First(s => s.Value.Count > 0).Key]);
+        Assert.True(shouts[all.IndexOf(firstSup)].Count >= 2);
         foreach (List<float> times in shouts.Values)
             for (int k = 1; k < times.Count; k++) Assert.True(times[k] - times[k - 1] >= 6f - 0.01f);
     }

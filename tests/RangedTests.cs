@@ -158,22 +158,27 @@ public class RangedTests : World
     [Fact]
     public void AHiddenTargetIsFlushedOut()
     {
-        // A wall just in front of the player; the monster is stuck behind it, but can hear the player.
-        Host.AddBox("wall", new Vector3(0f, 1.5f, 1f), new Vector3(4f, 3f, 0.5f));
+        // The player stands on a ledge too high to climb, 2 m back from its edge: from the foot of
+        // the ledge its edge hides the player, from further out it does not.
+        player.transform.position = new Vector3(0f, 2.5f, 0f);
+        Host.AddBox("ledge", new Vector3(0f, 1.25f, -8f), new Vector3(40f, 2.5f, 20f));
         MonsterAI ai = Fighter(At(0, 8), out _, out _);
         Humanoid me = ai.GetComponent<Humanoid>();
         bool flushed = false;
+        int clear = 0;
         Vector3 spot = Vector3.zero;
         Host.Run(4f);
         Assert.False(Clear(me));
         Host.Run(11f, 0.05f, () =>
         {
+            if (Clear(me)) clear++;
             if (flushed || Mode(ai) != "flush") return;
             flushed = true;
             spot = Brain.States[ai].FlushSpot;
         });
         Assert.True(flushed);
         Assert.False(Physics.Linecast(spot + Vector3.up * 1.5f, player.GetCenterPoint(), LayerMask.GetMask("Default", "static_solid")));
-        Assert.True(Clear(me));
+        // Out there it has the line most of the time; at the foot of the ledge it never would.
+        Assert.True(clear > 110);
     }
 }

@@ -14,12 +14,11 @@ public static class Host
     /// <summary>The host's clock, counted exactly; Time.time is handed its value each frame.</summary>
     private static double clock;
 
-    /// <summary>Clears the world and makes a new one with flat ground at the given height. Time
-    /// goes on, as it does in one running game, to the next whole hundred seconds, so each world
-    /// starts at the same phase of every timer.</summary>
+    /// <summary>Clears the world and makes a new one with flat ground at the given height. Each
+    /// world starts at 100 s, so it runs the same whatever ran before it.</summary>
     public static void Reset(float groundHeight = 0f, int seed = 1)
     {
-        clock = Math.Ceiling((clock + 1.0) / 100.0) * 100.0;
+        clock = 100.0;
         Time.time = (float)clock;
         foreach (GameObject g in GameObject.All.ToArray())
             if (g.transform.parent == null) UnityEngine.Object.Destroy(g);

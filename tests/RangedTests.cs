@@ -94,7 +94,7 @@ public class RangedTests : World
                     if (m == null || m.Engaged || !Mode(ai).StartsWith("harass")) continue;
                     benched++;
                     Assert.Same(bows[ai], me.GetCurrentWeapon());
-                    if (Mode(ai) == "harass") standOff.Add(Utils.DistanceXZ(me.transform.position, player.transform.position));
+                    if (Mode(ai) == "harass" && Time.time % 100f > 10f) standOff.Add(Utils.DistanceXZ(me.transform.position, player.transform.position));
                     if (!start) continue;
                     throws++;
                     Assert.True(Mathf.Abs(Mathf.DeltaAngle(Brain.AngleAround(player.transform.position, me.transform.position), m.Slot)) < 50f);
@@ -107,7 +107,7 @@ public class RangedTests : World
         Assert.True(benched > 0);
         Assert.True(held > 0);
         Assert.True(throws > 0);
-        // The harass ring: melee reach and gap, at least min(9 m, 0.3 of range), held to within 3 m.
+        // Once closed in, the harass ring: melee reach and gap, at least min(9 m, 0.3 of range), held to within 3 m.
         float ring = Mathf.Max(2f + Plugin.RingGap.Value, Mathf.Min(9f, 20f * Plugin.HarassRing.Value)) + player.GetRadius();
         Assert.InRange(standOff.Average(), ring - 3f, ring + 3f);
     }

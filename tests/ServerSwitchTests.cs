@@ -13,12 +13,6 @@ public class ServerSwitchTests : World
 
     public ServerSwitchTests() : base(batchMode: true) { }
 
-    public override void Dispose()
-    {
-        ServerSwitch.ServerOff = false;
-        base.Dispose();
-    }
-
     private ZNet Start(bool server)
     {
         session = new GameObject("ZNet");

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using BepInEx;
 using Instinct;
@@ -17,25 +18,30 @@ public abstract class World : IDisposable
     protected readonly GameObject Loader;
     protected readonly Plugin Plugin;
 
+    /// <summary>The plug-in's static fields, as a fresh process has them before any test ran.</summary>
+    private static readonly FieldInfo[] statics = typeof(Plugin).Assembly.GetTypes()
+        .Where(t => !t.ContainsGenericParameters)
+        .SelectMany(t => t.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.DeclaredOnly))
+        .Where(f => !f.IsLiteral).ToArray();
+    private static readonly object[] fresh = statics.Select(f => f.GetValue(null)).ToArray();
+
     protected World(bool batchMode = false)
     {
         Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "instinct-tests", Guid.NewGuid().ToString("N"));
         Application.isBatchMode = batchMode;
         Host.Reset();
-        // NavLinks' tables are static and outlive a world; each test starts with them empty, as a
-        // fresh process has them.
-        foreach (FieldInfo f in typeof(NavLinks).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
-            if (f.IsInitOnly) f.FieldType.GetMethod("Clear").Invoke(f.GetValue(null), null);
-            else f.SetValue(null, Activator.CreateInstance(f.FieldType));
+        // The plug-in's static state outlives a world (its binding, timers and tables): each test
+        // starts with it as a fresh process has it.
+        for (int i = 0; i < statics.Length; i++)
+            if (!statics[i].IsInitOnly) statics[i].SetValue(null, fresh[i]);
+            else statics[i].FieldType.GetMethod("Clear", Type.EmptyTypes)?.Invoke(fresh[i], null);
         Loader = new GameObject("BepInEx_Manager");
         Plugin = Loader.AddComponent<Plugin>();
     }
 
-    public virtual void Dispose()
+    public void Dispose()
     {
         UnityEngine.Object.Destroy(Loader);
-        // The binding is static and outlives the plug-in; the next test starts without it.
-        typeof(Plugin).GetField("serverEnabled", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         Application.isBatchMode = false;
         Host.Reset();
     }

@@ -36,7 +36,7 @@ public class PackTests : World
     }
 
     [Fact]
-    public void APackTakesTwoRingsAndTokensGoBehindUntilTheTargetRuns()
+    public void APackTakesTwoRingsAndTokensGoBehindUntilTheTargetIsWinded()
     {
         // Six, so that one is left over for the outer ring past the inner five.
         List<MonsterAI> wolves = Wolves(6, 12f, tamed: false);
@@ -60,8 +60,8 @@ public class PackTests : World
         Assert.Equal(5, fight.Members.Count(m => m.HasSlot && !m.Outer));
         Assert.Equal(1, fight.Members.Count(m => m.HasSlot && m.Outer));
 
-        player.SetMoveDir(Vector3.forward);
-        player.SetRun(true);
+        // Winded, though standing: the whole pack is let in.
+        player.m_stamina = 10f;
         Host.Run(0.5f);
         Assert.All(fight.Members, m => Assert.True(m.Token));
     }

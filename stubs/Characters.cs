@@ -241,7 +241,7 @@ public class Attack
     /// <returns>True once the attack is over.</returns>
     internal bool Update()
     {
-        // Due on the frame nearest its time, whatever the rounding of a large Time.time.
+        // Due on the frame nearest its time, whatever the rounding of Time.time.
         float t = Time.time - m_start + Time.deltaTime * 0.5f;
         if (!m_triggered && t >= m_windup)
         {

@@ -826,6 +826,10 @@ namespace Instinct
                     dead.Add(kv.Key);
             }
             foreach (Character c in dead) Fights.Remove(c);
+            // Destroyed monsters compare equal to null; their cached pack answers go too.
+            List<MonsterAI> gone = new List<MonsterAI>();
+            foreach (MonsterAI ai in packOf.Keys) if (ai == null) gone.Add(ai);
+            foreach (MonsterAI ai in gone) packOf.Remove(ai);
         }
     }
 }

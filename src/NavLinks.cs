@@ -82,7 +82,7 @@ namespace Instinct
                 // A box whose long axis tilts more than about 30 degrees from level is skipped as
                 // a post or upright.
                 if (Mathf.Abs(axisW.y) > 0.5f) continue;
-                if (long_ < 2f || short_ > 1.2f) return false;
+                if (long_ < 2f || short_ > 1.2f) continue;
 
                 Vector3 c = t.TransformPoint(box.center);
                 Vector3 axis = axisW;

@@ -60,6 +60,10 @@ public class NavTests : World
     public void ABeamGetsALinkPerAgentTypeUntilItIsRemoved()
     {
         GameObject beam = Gap();
+        // The walkway box comes after a small peg box inside it on the same piece.
+        BoxCollider peg = beam.GetComponent<BoxCollider>();
+        beam.AddComponent<BoxCollider>().size = peg.size;
+        peg.size = new Vector3(0.4f, 0.2f, 0.4f);
         Host.AddPlayer(new Vector3(8f, 4f, 0f));
         Host.AddMonster("Goblin", new Vector3(-8f, 4f, 3f), Host.Melee("Club"));
         Host.AddMonster("Greyling", new Vector3(-8f, 4f, -3f), Host.Melee("Club")).m_pathAgentType = Pathfinding.AgentType.Wolf;

@@ -84,22 +84,22 @@ namespace Instinct
         }
 
         [HarmonyPatch(typeof(BaseAI), "Flee"), HarmonyPrefix]
-        private static void P1(BaseAI __instance) { MarkOther(__instance); }
+        private static void FleePre(BaseAI __instance) { MarkOther(__instance); }
 
         [HarmonyPatch(typeof(BaseAI), "MoveAwayAndDespawn"), HarmonyPrefix]
-        private static void P2(BaseAI __instance) { MarkOther(__instance); }
+        private static void MoveAwayPre(BaseAI __instance) { MarkOther(__instance); }
 
         [HarmonyPatch(typeof(BaseAI), "Follow"), HarmonyPrefix]
-        private static void P3(BaseAI __instance) { MarkOther(__instance); }
+        private static void FollowPre(BaseAI __instance) { MarkOther(__instance); }
 
         [HarmonyPatch(typeof(BaseAI), "IdleMovement"), HarmonyPrefix]
-        private static void P4(BaseAI __instance) { MarkOther(__instance); }
+        private static void IdlePre(BaseAI __instance) { MarkOther(__instance); }
 
         [HarmonyPatch(typeof(BaseAI), "MoveToWater"), HarmonyPrefix]
-        private static void P5(BaseAI __instance) { MarkOther(__instance); }
+        private static void MoveToWaterPre(BaseAI __instance) { MarkOther(__instance); }
 
         [HarmonyPatch(typeof(BaseAI), "AvoidFire"), HarmonyPostfix]
-        private static void P6(BaseAI __instance, bool __result)
+        private static void AvoidFirePost(BaseAI __instance, bool __result)
         {
             // Only counts when AvoidFire actually took over movement.
             if (__result) MarkOther(__instance);

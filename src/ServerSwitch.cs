@@ -73,7 +73,7 @@ namespace Instinct
             ZPackage pkg = new ZPackage();
             pkg.Write(Plugin.EnabledNow);
             // Receivers read only the leading bool; the string is trailing data.
-            pkg.Write("1.0.4");
+            pkg.Write(Plugin.Version);
             ZRoutedRpc.instance.InvokeRoutedRPC(uid, Rpc, new object[] { pkg });
         }
 

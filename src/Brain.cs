@@ -33,7 +33,7 @@ namespace Instinct
             public Vector3 PathGoal = new Vector3(1e9f, 0, 0);
             public float PathTime = -99f;
             public float DriftSign = 1f;
-            public float BateSince = -1f;
+            public float ReadySince = -1f;
             public int AfterKind;          // 1 = step out then circle, 2 = step back
             public float AfterUntil;
             public float AfterGoal;        // distance to reach before the step ends
@@ -43,7 +43,7 @@ namespace Instinct
             public bool CurveRolled;       // one curved-approach roll per engagement, not per goal recompute
             public bool OnBeam;
             public int MountTries;
-            public readonly System.Collections.Generic.Dictionary<string, float> Used = new System.Collections.Generic.Dictionary<string, float>();
+            public readonly Dictionary<string, float> Used = new Dictionary<string, float>();
             public int BandSide;
             public float BandUntil;
             public float BandRestUntil;
@@ -516,27 +516,27 @@ namespace Instinct
                 s.Mode = "mount";
                 if (!me.IsOnGround())
                 {
-                    Rigidbody b1 = BodyOf(me);
-                    if (b1 != null && pos.y > bestPt.y - 0.1f)
+                    Rigidbody body = BodyOf(me);
+                    if (body != null && pos.y > bestPt.y - 0.1f)
                     {
                         // near the top: settle back onto the surface centreline
                         Vector3 drift = bestPt - pos;
                         drift.y = 0;
                         Vector3 side = Vector3.Cross(Vector3.up, bestDir);
-                        b1.position += side * Vector3.Dot(drift, side) * Mathf.Min(1f, dt * 12f);
+                        body.position += side * Vector3.Dot(drift, side) * Mathf.Min(1f, dt * 12f);
                     }
-                    if (b1 != null)
+                    if (body != null)
                     {
                         // steer the sideways velocity toward the beam axis
                         Vector3 disp = bestPt - pos;
                         disp.y = 0;
                         Vector3 side = Vector3.Cross(Vector3.up, bestDir);
                         float lateral = Vector3.Dot(disp, side);
-                        Vector3 v2 = b1.linearVelocity;
+                        Vector3 v2 = body.linearVelocity;
                         // Sideways velocity is steered toward the axis at 4 m/s per metre of
                         // offset, clamped to ±3 m/s, and blended in at dt × 8 per frame.
                         float corr = Mathf.Clamp(lateral * 4f, -3f, 3f);
-                        b1.linearVelocity = v2 + side * (corr - Vector3.Dot(v2, side)) * Mathf.Min(1f, dt * 8f);
+                        body.linearVelocity = v2 + side * (corr - Vector3.Dot(v2, side)) * Mathf.Min(1f, dt * 8f);
                     }
                     me.SetMoveDir(want);
                     me.SetRun(true);
@@ -723,7 +723,7 @@ namespace Instinct
                 // Marks the attack so the first frame after it starts recovery and the
                 // after-attack draw.
                 st.WasInAttack = true;
-                st.BateSince = -1f;
+                st.ReadySince = -1f;
                 return;
             }
             if (me.IsStaggering()) return;
@@ -748,7 +748,7 @@ namespace Instinct
             // After 20 s without steering, the defend anchor is taken afresh from where we stand.
             if (Time.time - s.LastActive > 20f) s.HasAnchor = false;
             s.LastActive = Time.time;
-            if (s.Mode != "strike" && s.Mode != "close_in") s.BateSince = -1f;
+            if (s.Mode != "strike" && s.Mode != "close_in") s.ReadySince = -1f;
             Vector3 pos = me.transform.position, targetPos = t.transform.position;
             if (!s.HasAnchor)
             {
@@ -972,13 +972,13 @@ namespace Instinct
                     }
                     if (ready)
                     {
-                        // BateSince marks when we first stood ready in reach. If 1.5 s pass
+                        // ReadySince marks when we first stood ready in reach. If 1.5 s pass
                         // without a swing, we close in a little.
-                        if (s.BateSince < 0f) s.BateSince = Time.time;
+                        if (s.ReadySince < 0f) s.ReadySince = Time.time;
                     }
-                    else s.BateSince = -1f;
+                    else s.ReadySince = -1f;
                     // ready in reach for a while without striking: close in a little
-                    if (s.BateSince > 0f && Time.time - s.BateSince > 1.5f && dist > 0.6f)
+                    if (s.ReadySince > 0f && Time.time - s.ReadySince > 1.5f && dist > 0.6f)
                     {
                         Move(me, s, dirT * 0.6f, dt, false, dirT);
                         s.Mode = "close_in";
@@ -1163,7 +1163,7 @@ namespace Instinct
             // Ready needs both the weapon's own interval and the character's minimum attack
             // interval.
             bool ready = Time.time - ranged.m_lastAttackTime > ranged.m_shared.m_aiAttackInterval && me.GetTimeSinceLastAttack() >= Acc.MinAttackInterval(ai);
-            float rdiff = Mathf.Abs(Mathf.DeltaAngle(Brain.AngleAround(targetPos, pos), m.Slot));
+            float rdiff = Mathf.Abs(Mathf.DeltaAngle(AngleAround(targetPos, pos), m.Slot));
 
             // throw only from near our slot, in range and with a clear line
             bool safe = rdiff < 50f && dist < range * 0.95f && dist > rMin && !Blocked(me, t);
@@ -1175,7 +1175,7 @@ namespace Instinct
                 return true;
             }
 
-            float diff = Mathf.DeltaAngle(Brain.AngleAround(targetPos, pos), m.Slot);
+            float diff = Mathf.DeltaAngle(AngleAround(targetPos, pos), m.Slot);
             float distErr = Mathf.Abs(dist - ring);
             // Hysteresis: start moving when over 35° or 3 m off the slot ring, stop only when
             // within 10° and 1.5 m, so the thrower does not twitch in place.
@@ -1275,7 +1275,7 @@ namespace Instinct
                     s.Mode = "flush";
                     return true;
                 }
-                if (h(me).GetCurrentWeapon() != s.Ranged) h(me).EquipItem(s.Ranged);
+                if (AsHumanoid(me).GetCurrentWeapon() != s.Ranged) AsHumanoid(me).EquipItem(s.Ranged);
                 // At the spot we equip the ranged weapon and return false, so the rest of Tick
                 // decides whether to shoot.
                 return false;
@@ -1286,7 +1286,7 @@ namespace Instinct
         /// <summary>
         /// Shorthand cast; null for non-humanoids.
         /// </summary>
-        static Humanoid h(Character c) { return c as Humanoid; }
+        static Humanoid AsHumanoid(Character c) { return c as Humanoid; }
 
         /// <summary>Enough room to walk this way without touching a corner, a drop or a neighbour right now.</summary>
         static bool Free(Character me, Vector3 dir, float len)
@@ -1432,7 +1432,7 @@ namespace Instinct
         {
             if (dist > outer + 6f || Blocked(me, t)) return false;
             Vector3 pos = me.transform.position, targetPos = t.transform.position;
-            float diff = Mathf.DeltaAngle(Brain.AngleAround(targetPos, pos), m.Slot);
+            float diff = Mathf.DeltaAngle(AngleAround(targetPos, pos), m.Slot);
             if (Mathf.Abs(diff) > 45f)
             {
                 // far off our slot: arc toward it
@@ -1462,7 +1462,7 @@ namespace Instinct
             {
                 // Angle from the slot to our bearing, signed by the slide side. Past 40°, or with
                 // the slide direction blocked, the slide ends in a 1 to 2 s rest.
-                float turning = Mathf.DeltaAngle(m.Slot, Brain.AngleAround(targetPos, pos)) * s.BandSide;
+                float turning = Mathf.DeltaAngle(m.Slot, AngleAround(targetPos, pos)) * s.BandSide;
                 Vector3 sideD = (lat * s.BandSide + dirT * Mathf.Clamp((dist - mid) / 2f, -0.4f, 0.4f)).normalized;
                 if (turning > 40f || !Free(me, sideD, 1.2f)) { s.BandUntil = 0; s.BandRestUntil = time + UnityEngine.Random.Range(1.0f, 2.0f); }
                 else { Move(me, s, sideD * 0.6f, dt, false, sideD); return true; }
@@ -1578,10 +1578,10 @@ namespace Instinct
                 // The target position is predicted at the windup time and at 0.2 s before and 0.15
                 // s after it, never before now. The nearest of the three is the aim point.
                 Vector3 go = targetPos + tv * Mathf.Max(0f, info.Windup + d);
-                float ing = Utils.DistanceXZ(go, pos) - rt;
-                if (ing < best)
+                float then = Utils.DistanceXZ(go, pos) - rt;
+                if (then < best)
                 {
-                    best = ing;
+                    best = then;
                     bestGo = go;
                 }
             }
@@ -1676,7 +1676,7 @@ namespace Instinct
             if (dist <= ring + 6f && !blocked)
             {
                 // Inside the ring: hold our slot, walking to where it has moved
-                float diff = Mathf.DeltaAngle(Brain.AngleAround(targetPos, pos), m.Slot);
+                float diff = Mathf.DeltaAngle(AngleAround(targetPos, pos), m.Slot);
                 // More than 25° off the slot: arc toward it rather than walk straight.
                 if (Mathf.Abs(diff) > 25f)
                 {
@@ -1773,7 +1773,7 @@ namespace Instinct
                 fwd.y = 0;
                 fwd.Normalize();
                 float align = Vector3.Dot(fwd, mv.normalized);
-            float floor = turning && Plugin.TurnWalk.Value ? 0.6f : 0.25f;
+                float floor = turning && Plugin.TurnWalk.Value ? 0.6f : 0.25f;
                 // The character only walks along its current forward, so speed scales with how
                 // well that lines up with the wanted move. The floor is 0.25, or 0.6 while
                 // turn-walking. Example: align 0.5 with floor 0.25 gives 0.25 + 0.75 × 0.5 = 0.625

@@ -295,26 +295,26 @@ namespace Instinct
             Vector3 tp = f.Target.transform.position;
             float sx = 0, sz = 0;
             int an = 0;
-            List<Member> bend = new List<Member>();
+            List<Member> benched = new List<Member>();
             foreach (Member m in f.Members)
             {
-                if (Benched(m)) { bend.Add(m); continue; }
+                if (Benched(m)) { benched.Add(m); continue; }
                 if (!m.Engaged) continue;
                 float yaw = Brain.AngleAround(tp, Acc.Char(m.Ai).transform.position) * Mathf.Deg2Rad;
                 // Summing unit vectors instead of averaging angles handles the wrap-around:
                 // engaged members at 350 and 10 degrees give a mean of 0, not 180.
                 sx += Mathf.Sin(yaw); sz += Mathf.Cos(yaw); an++;
             }
-            if (bend.Count == 0)
+            if (benched.Count == 0)
             {
                 f.Bench.Clear();
                 f.HasBenchBase = false;
                 return;
             }
-            float want = an > 0 ? Mathf.Atan2(sx, sz) * Mathf.Rad2Deg : Brain.AngleAround(tp, Acc.Char(bend[0].Ai).transform.position);
+            float want = an > 0 ? Mathf.Atan2(sx, sz) * Mathf.Rad2Deg : Brain.AngleAround(tp, Acc.Char(benched[0].Ai).transform.position);
             float now = Time.time;
-            bool same = bend.Count == f.Bench.Count;
-            if (same) foreach (Member m in bend) if (!f.Bench.Contains(m)) { same = false; break; }
+            bool same = benched.Count == f.Bench.Count;
+            if (same) foreach (Member m in benched) if (!f.Bench.Contains(m)) { same = false; break; }
             if (!f.HasBenchBase)
             {
                 f.BenchBase = want;
@@ -326,10 +326,10 @@ namespace Instinct
             // With engaged members, slot 0 at the base is left to them, so n benched members share
             // n + 1 gaps. For example, 3 benched get slots 90, 180 and 270 degrees past the base.
             // Without engaged members the gap is 360 / n, starting at the base.
-            float step = an > 0 ? 360f / (bend.Count + 1) : 360f / bend.Count;
+            float step = an > 0 ? 360f / (benched.Count + 1) : 360f / benched.Count;
             // Re-matched only when the set of benched members changes, so an unchanged bench keeps
             // its order while the base turns.
-            if (!same) f.Bench = Match(bend, tp, f.BenchBase, step, an > 0 ? 1 : 0);
+            if (!same) f.Bench = Match(benched, tp, f.BenchBase, step, an > 0 ? 1 : 0);
             for (int i = 0; i < f.Bench.Count; i++)
             {
                 f.Bench[i].Slot = f.BenchBase + step * (i + (an > 0 ? 1 : 0));
@@ -352,8 +352,8 @@ namespace Instinct
             {
                 // Holds the lowest cost found so far. Ties keep the earlier arrangement, starting
                 // with the identity order.
-                float worst = float.MaxValue;
-                Permute(cur, 0, ang, baseA, step, first, order, ref worst);
+                float bestCost = float.MaxValue;
+                Permute(cur, 0, ang, baseA, step, first, order, ref bestCost);
             }
             List<Member> outm = new List<Member>(new Member[n]);
             for (int i = 0; i < n; i++) outm[i] = bench[order[i]];
@@ -584,10 +584,10 @@ namespace Instinct
                 if (pack) PackSlots(f); else AssignSlots(f);
             }
             PickSuppressor(f);
-            int harness = Mathf.Max(1, Plugin.Tokens.Value);
+            int maxTokens = Mathf.Max(1, Plugin.Tokens.Value);
             if (Plugin.Harass.Value)
             {
-                PickEngaged(f, harness);
+                PickEngaged(f, maxTokens);
                 SpreadBenched(f);
             }
             bool starved = false;
@@ -602,13 +602,13 @@ namespace Instinct
                 foreach (Member m in f.Members) if (Rear(m, f.Target, targetFacing)) rear++;
                 // Example: 5 members with 2 of them behind the target get 3 tokens; a starved
                 // target lets all 5 in.
-                harness = starved ? f.Members.Count : Mathf.Min(f.Members.Count, 1 + rear);
+                maxTokens = starved ? f.Members.Count : Mathf.Min(f.Members.Count, 1 + rear);
             }
-            if (Plugin.ChaseRunner.Value && Brain.Running(f.Target)) harness = Mathf.Max(harness, f.Members.Count); // everyone joins the pursuit
+            if (Plugin.ChaseRunner.Value && Brain.Running(f.Target)) maxTokens = Mathf.Max(maxTokens, f.Members.Count); // everyone joins the pursuit
             // When every member fits under the limit, all non-benched members get tokens and the
             // method returns here. The drop, stall and patience checks below never run in this
             // case, so held tokens are not reclaimed here.
-            if (f.Members.Count <= harness)
+            if (f.Members.Count <= maxTokens)
             {
                 foreach (Member m in f.Members)
                 {
@@ -653,7 +653,7 @@ namespace Instinct
             // and, with FlankBehind, for slots behind the target.
             Vector3 tp = f.Target.transform.position;
             bool tired = Plugin.PunishTired.Value && f.Target is Player fp && fp.GetStamina() < 5f;
-            while (held < harness)
+            while (held < maxTokens)
             {
                 Member pick = null;
                 float pickDist = float.MaxValue;
@@ -687,7 +687,7 @@ namespace Instinct
 
             // PATIENCE: when all tokens are out and none was granted out of patience, the member
             // that has waited longest past its patience limit gets an extra token.
-            if (Plugin.Patience.Value > 0f && held >= harness && !pack)
+            if (Plugin.Patience.Value > 0f && held >= maxTokens && !pack)
             {
                 bool chargeOut = false;
                 float latest = -99f;
@@ -807,7 +807,7 @@ namespace Instinct
             return n;
         }
 
-        public static System.Collections.Generic.IEnumerable<Member> Others(Character t, MonsterAI ai)
+        public static IEnumerable<Member> Others(Character t, MonsterAI ai)
         {
             if (!Fights.TryGetValue(t, out Fight f)) yield break;
             foreach (Member m in f.Members)

@@ -18,7 +18,7 @@ namespace Instinct
         /// <summary>
         /// Links per run key; a key exists only while its run keeps the same set of pieces.
         /// </summary>
-        private static readonly Dictionary<int, List<Link>> byPiece = new Dictionary<int, List<Link>>();
+        private static readonly Dictionary<int, List<Link>> byRun = new Dictionary<int, List<Link>>();
         /// <summary>
         /// Agent type ids already tried for a run key, whether or not a link was made, so each
         /// agent is tried once per key.
@@ -78,11 +78,11 @@ namespace Instinct
                 // The longer horizontal side gives the walking axis; e.g. a 4 x 0.2 x 0.5 box
                 // gives a 4 m span along the box's local right axis.
                 Vector3 axisW = s.x >= s.z ? t.right : t.forward;
-                float long_ = Mathf.Max(s.x, s.z), short_ = Mathf.Min(s.x, s.z);
+                float longSide = Mathf.Max(s.x, s.z), shortSide = Mathf.Min(s.x, s.z);
                 // A box whose long axis tilts more than about 30 degrees from level is skipped as
                 // a post or upright.
                 if (Mathf.Abs(axisW.y) > 0.5f) continue;
-                if (long_ < 2f || short_ > 1.2f) continue;
+                if (longSide < 2f || shortSide > 1.2f) continue;
 
                 Vector3 c = t.TransformPoint(box.center);
                 Vector3 axis = axisW;
@@ -90,9 +90,9 @@ namespace Instinct
                 axis.Normalize();
                 // Endpoints sit on the box's top face, half its scaled height above the centre.
                 float topY = c.y + Mathf.Abs(s.y) * 0.5f;
-                a = c - axis * long_ * 0.5f;
+                a = c - axis * longSide * 0.5f;
                 a.y = topY;
-                b = c + axis * long_ * 0.5f;
+                b = c + axis * longSide * 0.5f;
                 b.y = topY;
                 return true;
             }
@@ -290,10 +290,10 @@ namespace Instinct
                         BeamPieces.Add(s.Id);
                 }
 
-                if (!byPiece.TryGetValue(key, out List<Link> links))
+                if (!byRun.TryGetValue(key, out List<Link> links))
                 {
                     links = new List<Link>();
-                    byPiece[key] = links;
+                    byRun[key] = links;
                     doneAgents[key] = new HashSet<int>();
                 }
 
@@ -348,17 +348,17 @@ namespace Instinct
 
             // pieces torn down / out of range: drop their links
             List<int> gone = null;
-            foreach (int key in byPiece.Keys)
+            foreach (int key in byRun.Keys)
                 if (!seen.Contains(key)) (gone ?? (gone = new List<int>())).Add(key);
             if (gone != null)
                 foreach (int key in gone)
                 {
-                    foreach (Link l in byPiece[key])
+                    foreach (Link l in byRun[key])
                     {
                         NavMesh.RemoveLink(l.Inst);
                         Count--;
                     }
-                    byPiece.Remove(key);
+                    byRun.Remove(key);
                     doneAgents.Remove(key);
                     Beams.Remove(key);
                 }

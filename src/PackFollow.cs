@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using BepInEx;
-
-using HarmonyLib;
 
 using UnityEngine;
 
@@ -221,8 +218,7 @@ namespace Instinct
         along = -d / dm;
         if (dm >= need)
         {
-          var hit = prev + d / dm * need;
-          return hit;
+          return prev + d / dm * need;
         }
         need -= dm;
         prev = p;

@@ -155,10 +155,8 @@ namespace Instinct
       // doesn't climb higher.
       if (pressed && !grounded && body != null && !body.isKinematic && !me.InAttack())
       {
-        {
-          var v = body.velocity;
-          if (v.y > 0f) { v.y = 0; body.velocity = v; }
-        }
+        var v = body.velocity;
+        if (v.y > 0f) { v.y = 0; body.velocity = v; }
       }
 
       if (jump)
